@@ -1,0 +1,13 @@
+namespace DinoSaver
+{
+    internal struct Pose
+    {
+        /// <summary>
+        /// Position, attitude and size of one animal, with its glow, calm, animation channel A and
+        /// quilt tint.
+        /// </summary>
+        public V3 P;
+        public Q R;
+        public float S, Glow, Calm, A, Tint;
+    }
+}
