@@ -97,7 +97,7 @@ namespace DinoSaver
 
         // Golden-ratio hue: any consecutive run of individuals spreads around the
         // whole wheel instead of clumping.
-        static float Hue(int i) { return i * 0.618f % 1f; }
+        public static float Hue(int i) { return i * 0.618f % 1f; }
 
         // head bob in 0..1, phase offset per individual
         static float Bob(int i, float t)

@@ -14,6 +14,7 @@ namespace DinoSaver
             Settings st = Settings.Load();
             Application.EnableVisualStyles();
             if (mode == 'c') new SettingsForm(st).ShowDialog();
+            else Application.Run(new SaverForm(st, hwnd));   // /s has no window: full screen
         }
 
         /// <summary>

@@ -7,6 +7,12 @@ public class SettingsTests
     [Fact]
     public void DialogOkSavesAndCancelKeeps()
     {
+        Settings mine = Settings.Load();
+        try { OkAndCancel(); } finally { mine.Save(); }
+    }
+
+    static void OkAndCancel()
+    {
         new Settings { DensityScale = 1f, SceneSeconds = 30f }.Save();
         using (var f = new SettingsForm(Settings.Load()))
         {
