@@ -18,7 +18,7 @@ namespace DinoSaver
         readonly nint parent;
         readonly Timer timer = new Timer { Interval = 16 };   // about 60 frames a second
         readonly Stopwatch clock = new Stopwatch();
-        nint dc, rc;
+        nint hwnd, dc, rc;
         Renderer renderer;
         Point? mouse;
 
@@ -39,6 +39,11 @@ namespace DinoSaver
                 TopMost = true;
                 Cursor.Hide();
             }
+            else
+            {
+                Win.GetClientRect(parent, out Win.RECT r);
+                Bounds = new Rectangle(0, 0, r.R, r.B);
+            }
             timer.Tick += (s, e) => Tick();
         }
 
@@ -49,10 +54,9 @@ namespace DinoSaver
             {
                 Win.SetParent(Handle, parent);
                 Win.SetWindowLong(Handle, GWL_STYLE, Win.GetWindowLong(Handle, GWL_STYLE) | WS_CHILD);
-                Win.GetClientRect(parent, out Win.RECT r);
-                Bounds = new Rectangle(0, 0, r.R, r.B);
             }
-            dc = Win.GetDC(Handle);
+            hwnd = Handle;
+            dc = Win.GetDC(hwnd);
             var pfd = new Win.PFD
             {
                 nSize = 40, nVersion = 1, dwFlags = PFD_DRAW_TO_WINDOW | PFD_SUPPORT_OPENGL | PFD_DOUBLEBUFFER,
@@ -98,13 +102,15 @@ namespace DinoSaver
             else if (Math.Abs(e.X - mouse.Value.X) + Math.Abs(e.Y - mouse.Value.Y) > 8) End();
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        // Closed, or gone with the host's window: the context and the DC go back.
+        protected override void Dispose(bool disposing)
         {
-            timer.Stop();
-            GL.wglMakeCurrent(0, 0);
-            GL.wglDeleteContext(rc);
-            Win.ReleaseDC(Handle, dc);
-            base.OnFormClosed(e);
+            if (disposing)
+            {
+                timer.Dispose();
+                if (rc != 0) { GL.wglMakeCurrent(0, 0); GL.wglDeleteContext(rc); Win.ReleaseDC(hwnd, dc); rc = 0; }
+            }
+            base.Dispose(disposing);
         }
     }
 }

@@ -63,14 +63,20 @@ int GetClientRect(intptr_t h, RECT *r)
     return 1;
 }
 
+/* Mono's WinForms draws a form in a client window (its Handle) inside a top-level window of its
+ * own; the top-level one moves, so that the form moves whole, as a Windows window does. */
 intptr_t SetParent(intptr_t child, intptr_t parent)
 {
-    Window root, old, *kids; unsigned int n;
-    if (!XQueryTree(D(), child, &root, &old, &kids, &n)) return 0;
-    if (kids) XFree(kids);
-    XReparentWindow(dpy, child, parent ? (Window)parent : root, 0, 0);
+    Window root, up, *kids, w = child; unsigned int n;
+    for (;;) {
+        if (!XQueryTree(D(), w, &root, &up, &kids, &n)) return 0;
+        if (kids) XFree(kids);
+        if (up == root) break;
+        w = up;
+    }
+    XReparentWindow(dpy, w, parent ? (Window)parent : root, 0, 0);
     XSync(dpy, False);
-    return old;
+    return root;
 }
 
 int GetWindowLong(intptr_t h, int idx) { return (int)wins[slot(h)].style[idx & 31]; }

@@ -1,21 +1,30 @@
 using System;
+using System.Drawing;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using DinoSaver;
 using Xunit;
 
 public class SaverTests
 {
+    // The frame at t that a shown saver window draws, read back from its back buffer.
+    static byte[] Pixels(SaverForm f, float t)
+    {
+        f.Draw(t);
+        var px = new byte[f.ClientSize.Width * f.ClientSize.Height * 4];
+        GL.glReadPixels(0, 0, f.ClientSize.Width, f.ClientSize.Height, GL.RGBA, GL.UNSIGNED_BYTE, px);
+        return px;
+    }
+
     // One frame at t from the full-screen window as Program.Main makes it for /s.
     static byte[] Frame(Settings st, float t, out int w, out int h)
     {
         using (var f = new SaverForm(st, 0))
         {
             f.Show();
-            f.Draw(t);
             w = f.ClientSize.Width; h = f.ClientSize.Height;
-            var px = new byte[w * h * 4];
-            GL.glReadPixels(0, 0, w, h, GL.RGBA, GL.UNSIGNED_BYTE, px);
-            return px;
+            return Pixels(f, t);
         }
     }
 
@@ -26,7 +35,7 @@ public class SaverTests
     public void FullScreenDrawsTheSkyAndTheHerd()
     {
         byte[] lanes = Frame(new Settings(), 10f, out int w, out int h);
-        Assert.Equal(System.Windows.Forms.SystemInformation.VirtualScreen.Size, new System.Drawing.Size(w, h));
+        Assert.Equal(SystemInformation.VirtualScreen.Size, new Size(w, h));
         // The same moment with another density: the sky stays, the animals move.
         // The same moment with a sparser herd: the sky is the same, the animals are not.
         byte[] sparse = Frame(new Settings { DensityScale = 2f }, 10f, out _, out _);
@@ -42,6 +51,23 @@ public class SaverTests
         Assert.True(sparse[sun] > 230 && sparse[sun + 1] > 230, $"sun: {sparse[sun]}, {sparse[sun + 1]}, {sparse[sun + 2]}");
         Assert.True(moved > n / 10, $"animals: {moved} of {n} pixels");
         Assert.True(other > n / 5, $"another scene: {other} of {n} pixels differ");
+    }
+
+    [Fact]
+    public void PreviewFillsItsParentAndClosesWithIt()
+    {
+        var host = new Form { FormBorderStyle = FormBorderStyle.None, ClientSize = new Size(200, 150) };
+        host.Show();
+        using (var f = new SaverForm(new Settings(), host.Handle))
+        {
+            f.Show();
+            Assert.Equal(host.ClientSize, f.ClientSize);
+            byte[] px = Pixels(f, 5f);
+            Assert.True(Enumerable.Range(0, px.Length / 4).Select(i => BitConverter.ToInt32(px, 4 * i)).Distinct().Count() > 100);
+            host.Close();
+            for (int i = 0; i < 200 && !f.IsDisposed; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.True(f.IsDisposed);
+        }
     }
 
     [Fact]
