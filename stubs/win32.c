@@ -92,6 +92,7 @@ static GLXFBConfig *configs(intptr_t dc, const PFD *p, int *n)
 {
     XWindowAttributes a;
     if (!attrs(dc, &a)) { *n = 0; return NULL; }
+    /* 32 colour bits are asked for as 24: a window's 24-bit visual has no alpha. */
     int want[] = {
         GLX_DRAWABLE_TYPE, GLX_WINDOW_BIT, GLX_X_RENDERABLE, True,
         GLX_RENDER_TYPE, p->iPixelType == PFD_TYPE_RGBA ? GLX_RGBA_BIT : GLX_COLOR_INDEX_BIT,

@@ -36,7 +36,6 @@ public class SaverTests
     {
         byte[] lanes = Frame(new Settings(), 10f, out int w, out int h);
         Assert.Equal(SystemInformation.VirtualScreen.Size, new Size(w, h));
-        // The same moment with another density: the sky stays, the animals move.
         // The same moment with a sparser herd: the sky is the same, the animals are not.
         byte[] sparse = Frame(new Settings { DensityScale = 2f }, 10f, out _, out _);
         byte[] spiral = Frame(new Settings(), 40f, out _, out _);
