@@ -334,12 +334,13 @@ namespace DinoSaver
                     P[ix].P = lens + p + new V3(0, bob, 0.07f * bt);
                     if (Facing(Kind[ix]))
                     {
-                        // Head inclinés: l'œil pointe là où ILS vont, pas où voyage leur point
+                        // Heads tilt: the eyes point where the animals go, not where their point on the
+                        // arm travels.
                         float kw = Kind[ix] == 4 ? 0.8f : 0.45f;
                         // Using |dx| keeps the pitch measured the same way whichever direction the
                         // animal heads.
                         float pitch = (float)Math.Atan2(ds.Y, Math.Abs(ds.X));
-                        pitch = Math.Max(-kw, Math.Min(kw, pitch));   // cap: never nose-up-skyward issues
+                        pitch = Math.Max(-kw, Math.Min(kw, pitch));   // cap: never nose up to the sky
                         // Animals moving left are turned half around; the pitch sign is flipped to
                         // match.
                         P[ix].R = Q.Axis(new V3(0, 0, 1), (ds.X < 0) ? -pitch : pitch)
@@ -475,8 +476,8 @@ namespace DinoSaver
                 BR.P = new V3(yoff.X * 1.05f, yoff.Y, yoff.Z - 0.15f);
                 if (Facing(fk))
                 {
-                const float wob = 2f;     // sway frequency along the loop
-                const float tilt = 0.25f;    // breathing pitch
+                    const float wob = 2f;             // sway frequency along the loop
+                    const float tilt = 0.25f;         // breathing pitch
                     const float cap = 0.6f;           // max inclination
                     float pitch = Math.Max(-cap, Math.Min(cap, (float)Math.Atan2(tg.Y, Math.Abs(tg.X))));
                     BR.R = Q.Axis(new V3(0, 0, 1), tg.X < 0 ? -pitch : pitch)
