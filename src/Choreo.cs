@@ -124,14 +124,13 @@ namespace DinoSaver
         // Timeline position for a given time, with cross-fade amount
         public void Timeline(double t, out int scene, out float local, out float blend)
         {
-            float slen = sceneLen;
-            double q = t / slen;
+            double q = t / sceneLen;
             // Scenes cycle 0,1,2,0…; with 30 s scenes, t = 75 gives q = 2.5, scene 2, local 15.
             scene = ((int)Math.Floor(q)) % 3;
-            local = (float)(t - Math.Floor(q) * slen);
+            local = (float)(t - Math.Floor(q) * sceneLen);
             // Blend rises from 0 to 1 over the last TRANS seconds, e.g. at 30 s scenes it begins
             // at local 25.5.
-            blend = local > slen - TRANS ? Smooth((local - (slen - TRANS)) / TRANS) : 0f;
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
         public float[] Palette(double t)
         {
@@ -191,7 +190,7 @@ namespace DinoSaver
             // The ellipse value is scaled down so it is roughly comparable to the toe distances
             // before the two are combined by min.
             d *= 0.27f;
-            float[] ang = { 1.5708f, 2.5207999f, 0.62079996f };
+            float[] ang = { 1.5708f, 1.5708f + 0.95f, 1.5708f - 0.95f };
             float[] len = { 0.7f, 0.66f, 0.66f };
             for (int j = 0; j < 3; j++)
             {
@@ -226,7 +225,7 @@ namespace DinoSaver
             Ensure(total);
             Pose[] P = toB ? b : a;
             V3 lens = new V3(0.65f * asp * Sin(0.08 * t + 1), 0.45f * Sin(0.11 * t), 0f);
-            float osc = 0.34906587f;     // 2π / 18 s
+            float osc = TAU / 18f;     // one surge every 18 s
             // Integral of 1 + 0.7·(1 − cos(osc·t)), so the march speeds up during each surge
             // without the position jumping.
             float tt = t + 0.7f * (t - Sin(osc * t) / osc);
