@@ -112,10 +112,10 @@ namespace DinoSaver
             // Capacity at least doubles, so growing step by step costs amortised constant time.
             int cap = Math.Max(n, a.Length * 2);
             Array.Resize(ref a, cap); Array.Resize(ref b, cap);
-            int ok = Kind.Length; Array.Resize(ref Kind, cap);
+            int old = Kind.Length; Array.Resize(ref Kind, cap);
             // Only newly added slots get kinds; older slots keep theirs, so animals never change
             // species when the herd grows.
-            for (int i = ok; i < cap; i++) Kind[i] = PickKind(Hash(i, 1));
+            for (int i = old; i < cap; i++) Kind[i] = PickKind(Hash(i, 1));
             // Reapplied after every resize, which keeps slots 0 and 1 fixed as the two large
             // foreground animals of the spiral.
             Kind[0] = 0; if (cap > 1) Kind[1] = 6;   // the first two slots have fixed kinds
@@ -412,7 +412,7 @@ namespace DinoSaver
         // brachiosaur, then settle back onto their seats.
         int SceneQuilt(bool toB, float t, float lt)
         {
-            Pose MG = default(Pose), BR = default(Pose);
+            Pose seat = default(Pose), flight = default(Pose);
             float asp = Aspect;
             float depth = 1f;             // half-depth of the floor (model units)
             float w = 0.235f * dens;                // half-pitch between seats
@@ -448,15 +448,15 @@ namespace DinoSaver
                 int fk = Kind[i];
                 // Footprint seats sink 0.10 and rim seats sink 0.04, so the print reads as a
                 // hollow.
-                MG.P = home + new V3(0, 0.020f * ph, (stage ? -0.10f : fc == 2 ? -0.04f : 0f) + 0.08f * ph + 0.060f * bt);
-                MG.R = Q.Axis(new V3(0, 1, 0), -0.3f * hills + (Facing(fk) ? 0.35f : 0f))
-                     * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5 + i));
-                MG.S = 0.105f / dens * (stage ? 1.04f + 0.08f * bt : 0.92f + 0.12f * spot);
-                MG.Glow = stage ? 0.45f + 0.50f * bt : 0.15f + 0.9f * spot;
-                MG.A = 0f;
+                seat.P = home + new V3(0, 0.020f * ph, (stage ? -0.10f : fc == 2 ? -0.04f : 0f) + 0.08f * ph + 0.060f * bt);
+                seat.R = Q.Axis(new V3(0, 1, 0), -0.3f * hills + (Facing(fk) ? 0.35f : 0f))
+                       * Q.Axis(new V3(1, 0, 0), 0.1f * Sin(t * 0.5 + i));
+                seat.S = 0.105f / dens * (stage ? 1.04f + 0.08f * bt : 0.92f + 0.12f * spot);
+                seat.Glow = stage ? 0.45f + 0.50f * bt : 0.15f + 0.9f * spot;
+                seat.A = 0f;
                 // Tint is packed as 2·index + strength, with index 1 = print, 2 = rim, 3 = floor
                 // and 4 = spotlight.
-                float mtint = fc == 1 ? 1 : fc == 2 ? 2 : share ? 4 : 3; MG.Tint = 2 * mtint + 0.85f;
+                float tint = fc == 1 ? 1 : fc == 2 ? 2 : share ? 4 : 3; seat.Tint = 2 * tint + 0.85f;
                 // Two members of each group circle the group's loop point in a corkscrew and the
                 // third rides on it.
                 int go = i % 3; float u = (float)((i / 3) / (float)N360 * 2f * Math.PI + t * 0.16f);
@@ -472,34 +472,35 @@ namespace DinoSaver
                     // brachiosaur shape.
                     yoff = yoff + (bi * Cos(a0) + no * Sin(a0)) * (0.18f - 0.15f * m);
                 }
-                BR.P = new V3(yoff.X * 1.05f, yoff.Y, yoff.Z - 0.15f);
+                flight.P = new V3(yoff.X * 1.05f, yoff.Y, yoff.Z - 0.15f);
                 if (Facing(fk))
                 {
                     const float wob = 2f;             // sway frequency along the loop
                     const float tilt = 0.25f;         // breathing pitch
                     const float cap = 0.6f;           // max inclination
                     float pitch = Math.Max(-cap, Math.Min(cap, (float)Math.Atan2(tg.Y, Math.Abs(tg.X))));
-                    BR.R = Q.Axis(new V3(0, 0, 1), tg.X < 0 ? -pitch : pitch)
-                          * Q.Axis(new V3(0, 1, 0), tg.X < 0 ? (float)Math.PI : 0)
-                          * Q.Axis(new V3(1, 0, 0), tilt * Sin(u * wob + t * 0.4));
+                    flight.R = Q.Axis(new V3(0, 0, 1), tg.X < 0 ? -pitch : pitch)
+                              * Q.Axis(new V3(0, 1, 0), tg.X < 0 ? (float)Math.PI : 0)
+                              * Q.Axis(new V3(1, 0, 0), tilt * Sin(u * wob + t * 0.4));
                 }
                 else
                 {
-                    BR.R = Q.Axis(new V3(0, 0, 1), -0.20f * (float)Math.Atan2(tg.Y, tg.X) * (1f - m))
-                         * Q.Axis(new V3(0, 1, 0), 0.40f * Sin(u * 2.0 + t * 0.4))
-                         * Q.Axis(new V3(1, 0, 0), 0.15f * Sin(t * 0.5 + i));
+                    flight.R = Q.Axis(new V3(0, 0, 1), -0.20f * (float)Math.Atan2(tg.Y, tg.X) * (1f - m))
+                             * Q.Axis(new V3(0, 1, 0), 0.40f * Sin(u * 2.0 + t * 0.4))
+                             * Q.Axis(new V3(1, 0, 0), 0.15f * Sin(t * 0.5 + i));
                 }
-                BR.S = (go < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
-                BR.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(u * 4.0 - t * 1.6 + go), 4);
-                BR.A = 0f; BR.Tint = 0f;
+                flight.S = (go < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
+                flight.Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(u * 4.0 - t * 1.6 + go), 4);
+                flight.A = 0f; flight.Tint = 0f;
                 // Lift-off is delayed by distance from the centre and landing by a per-seat hash;
                 // the sine arc raises mid-flight animals by up to 0.6.
-                float splitB = time < 2.5f ? 0f : time < 13.5f ? Smooth((time - 2.5f - 1.4f * rr) / 1.6f) : 1f - Smooth((time - 13.5f - 1.3f * Hash(i, 13)) / 1.7f); P[i].P = V3.Lerp(MG.P, BR.P, splitB) + new V3(0f, 0f, 0.6f * Sin(Math.PI * splitB));
-                P[i].R = Q.Slerp(MG.R, BR.R, splitB);
-                P[i].S = MG.S + (BR.S - MG.S) * splitB;
-                P[i].Glow = MG.Glow + (BR.Glow - MG.Glow) * splitB; P[i].Calm = 0.5f;
+                float lift = time < 2.5f ? 0f : time < 13.5f ? Smooth((time - 2.5f - 1.4f * rr) / 1.6f) : 1f - Smooth((time - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
+                P[i].P = V3.Lerp(seat.P, flight.P, lift) + new V3(0f, 0f, 0.6f * Sin(Math.PI * lift));
+                P[i].R = Q.Slerp(seat.R, flight.R, lift);
+                P[i].S = seat.S + (flight.S - seat.S) * lift;
+                P[i].Glow = seat.Glow + (flight.Glow - seat.Glow) * lift; P[i].Calm = 0.5f;
                 // Floor tint fades out as the animal leaves its seat.
-                P[i].Tint = TintScale(MG.Tint, 1f - splitB);
+                P[i].Tint = TintScale(seat.Tint, 1f - lift);
             }
             return total;
         }
@@ -528,7 +529,7 @@ namespace DinoSaver
         public int Evaluate(double time, out Pose[] outp, out float swoop)
         {
             Timeline(time, out int scene, out float local, out float blend);
-            float lt = (float)time;
+            float now = (float)time;
             int nxt = (scene + 1) % 3;
             // Quilt cycle time is offset by TRANS, so the quilt keeps counting from the moment it
             // started fading in.
@@ -536,11 +537,11 @@ namespace DinoSaver
             // The incoming quilt counts from the start of its fade-in, matching locA once it
             // becomes the current scene.
             float locB = nxt == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
-            int na = Scene(scene, false, lt, locA);
+            int na = Scene(scene, false, now, locA);
             // The swoop fades out as the quilt blends away.
             swoop = scene == 2 ? SwoopAmount(locA) * (1f - blend) : 0f;
-            if (blend <= 0f) { Finish(na, lt); outp = a; return na; }
-            int nb = Scene(nxt, true, lt, locB);
+            if (blend <= 0f) { Finish(na, now); outp = a; return na; }
+            int nb = Scene(nxt, true, now, locB);
 
             // Scenes may use different counts; extra slots come from whichever buffer has them,
             // with their size starting or ending at 0.
@@ -563,7 +564,7 @@ namespace DinoSaver
                 // over the second half.
                 a[i].Tint = t < 0.5f ? TintScale(wa, 1 - 2 * t) : TintScale(wb, 2 * t - 1);
             }
-            Finish(n, lt);
+            Finish(n, now);
             outp = a;
             return n;
         }
