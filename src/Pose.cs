@@ -1,11 +1,11 @@
 namespace DinoSaver
 {
+    /// <summary>
+    /// Position, attitude and size of one animal, with its glow, calm, animation channel A and
+    /// quilt tint.
+    /// </summary>
     internal struct Pose
     {
-        /// <summary>
-        /// Position, attitude and size of one animal, with its glow, calm, animation channel A and
-        /// quilt tint.
-        /// </summary>
         public V3 P;
         public Q R;
         public float S, Glow, Calm, A, Tint;
