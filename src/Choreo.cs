@@ -456,7 +456,7 @@ namespace DinoSaver
                 seat.A = 0f;
                 // Tint is packed as 2·index + strength, with index 1 = print, 2 = rim, 3 = floor
                 // and 4 = spotlight.
-                float tint = fc == 1 ? 1 : fc == 2 ? 2 : share ? 4 : 3; seat.Tint = 2 * tint + 0.85f;
+                float tintIndex = fc == 1 ? 1 : fc == 2 ? 2 : share ? 4 : 3; seat.Tint = 2 * tintIndex + 0.85f;
                 // Two members of each group circle the group's loop point in a corkscrew and the
                 // third rides on it.
                 int go = i % 3; float u = (float)((i / 3) / (float)N360 * 2f * Math.PI + t * 0.16f);
